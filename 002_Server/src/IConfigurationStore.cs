@@ -1,0 +1,4 @@
+internal interface IConfigurationStore
+{
+  LicenseLimits GetLicenseLimits(string license, string signature);
+}

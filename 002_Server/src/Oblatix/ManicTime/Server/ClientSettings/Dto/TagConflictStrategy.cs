@@ -1,0 +1,10 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto
+{
+	public enum TagConflictStrategy
+	{
+		Ask,
+		DoubleTag,
+		FillBlanks,
+		Overwrite
+	}
+}

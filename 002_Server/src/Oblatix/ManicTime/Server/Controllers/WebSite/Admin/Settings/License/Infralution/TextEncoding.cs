@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License.Infralution {
+	enum TextEncoding {
+		Hex,
+		Base32
+	}
+}
