@@ -5,8 +5,8 @@ using System.Linq;
 internal static class HexDecoder
 {
     /// <summary>
-    /// Maps only the uppercase digits 0-9 and A-F to values 0 to 15, so callers must upper-case
-    /// input before looking it up.
+    /// Maps the digits 0-9 and A-F to values 0 to 15; HexToByte upper-cases each digit before
+    /// looking it up, so lowercase input is accepted.
     /// </summary>
     private static readonly Dictionary<char, byte> LookupTable = "0123456789ABCDEF".Select((a, i) => new { Char = a, Value = (byte)i }).ToDictionary(a => a.Char, a => a.Value);
     public static byte[] ToBytes(string hex)
@@ -17,10 +17,10 @@ internal static class HexDecoder
             return null;
         }
 
-        var result = new byte[hex.Length];
-        for (var i = 0; i < result.Length; i += 2)
+        var result = new byte[hex.Length / 2];
+        for (var i = 0; i < hex.Length - 1; i += 2)
         {
-            result[i] = HexToByte(hex[i]);
+            result[i / 2] = (byte)(HexToByte(hex[i]) << 4 | HexToByte(hex[i + 1]));
         }
 
         return result;

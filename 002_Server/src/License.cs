@@ -101,7 +101,7 @@ internal class EntitlementProvider
         {
             return Entitlement.Free;
         }
-        var limits = _decoder.Decode(result.Name, result.Key);
+        var limits = _decoder.GetLicenseLimits(result.Name, result.Key);
         if (limits == null)
         {
             return null;

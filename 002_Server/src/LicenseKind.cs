@@ -1,4 +1,4 @@
 internal enum LicenseKind {
-  Off,
-  On
+  Trial,
+  License
 }

@@ -146,7 +146,7 @@ public class LeaveService
         }
 
         await _leaveNotificationSender.SendLeaveCreatedNotificationsAsync(
-            leave,
+            savedLeave,
             requestedBy: _requestStore.User.UserId,
             cancellationToken);
 
@@ -535,7 +535,7 @@ public class LeaveService
     {
         if (_globalAppSettings.GetSnapshot().GetLeaveApprovalRequired())
         {
-            UserDatabaseQuery query = UserDatabaseQuery.All.WithUserId(approverId ?? _requestStore.User.UserId) with
+            UserDatabaseQuery query = UserDatabaseQuery.All.WithUserIds(approverId ?? _requestStore.User.UserId) with
             {
                 IncludeArchived = false
             };
@@ -548,7 +548,7 @@ public class LeaveService
             ServerUser[] users = await _authorizationReader.GetAuthorizedUsersAsync(
                     ResourceKey.Server,
                     Operation.EditLeave,
-                    context: new[] { user },
+                    users: new[] { user },
                     cancellationToken);
 
             // Authorization is evaluated for the chosen user, not the caller. Only the approver's

@@ -33,7 +33,7 @@ namespace Oblatix.ManicTime.Server.Users
         private async Task DeleteAllUserTimelinesAsync(int userId, CancellationToken cancellationToken)
         {
             var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
-            var timelinesOfDeletedUser = timelines.Where(c => c.Owners.Any(u => u.Id == userId));
+            var timelinesOfDeletedUser = timelines.Where(c => c.OwnerId == userId);
 
             foreach (var timeline in timelinesOfDeletedUser)
             {

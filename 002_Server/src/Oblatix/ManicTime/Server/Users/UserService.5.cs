@@ -64,7 +64,7 @@ public partial class UserService : IUserService
                 // and causes no needless save.
                 if (user.Username != (userSource.Username ?? ""))
                 {
-                    user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.Name, user.UserKey), cancellationToken).ConfigureAwait(false);
+                    user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);
                 }
 
                 return new GetOrCreateUserResult(user, true);
@@ -86,6 +86,6 @@ public partial class UserService : IUserService
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
         // The license check runs once per call and applies to every user in the result.
         var usersOperatinBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false)));
-        return users.ToDictionary(a => a.UserId, a => (IReadOnlySet<ServerUserOperation>)usersOperatinBuilder.ToUsersAllowedOperations(a));
+        return users.ToDictionary(a => a.UserId, a => (IReadOnlySet<ServerUserOperation>)usersOperatinBuilder.GetAllowedOperations(a));
     }
 }

@@ -1,12 +1,6 @@
 using Autofac;
-using Oblatix.ManicTime.Server.Groups;
-using Oblatix.ManicTime.Server.Tracking;
-using Oblatix.ManicTime.Server.Users.UserControlClient;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Groups;
-using Oblatix.ManicTime.Shared.License;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Server;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.AspNetCore.Cryptography.KeyDerivation;
 using System;
@@ -23,9 +17,9 @@ namespace Oblatix.ManicTime.Server.Users
     {
         public async Task<bool> CanAddUserAsync(CancellationToken cancellationToken)
         {
-            Entitlement licenseInfo = _licenseReader.GetEntitlement();
+            Entitlement licenseInfo = _licenseReader.Resolve();
             ServerUser[] users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
-            int? maxUsers = licenseInfo?.Limits.Users;
+            int? maxUsers = licenseInfo?.Limits.SeatCount;
             return users.Length < (maxUsers ?? 1);
         }
 

@@ -1,10 +1,7 @@
 using Oblatix.ManicTime.Server.AppSettings;
-using Oblatix.ManicTime.Server.Areas.Join;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Users.Ldap;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AppSettings.GlobalSettings;
-using Oblatix.ManicTime.Shared.AppSettings.UserSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using System.DirectoryServices.AccountManagement;

@@ -52,7 +52,7 @@ public class LeaveRequestsControllerService
         var leaveTypes = (await _leaveTypeDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).ToDictionary(a => a.Id);
         leaves = (await _leaveService.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(a =>
             a.ApproverId == currentUserId && 
-            (a.ApprovalStatus is LeaveApprovalStatus.Pending or LeaveApprovalStatus.PendingDelete));
+            (a.ApprovalStatus is LeaveApprovalStatus.Pending or LeaveApprovalStatus.DeleteRequested));
 
         var rangeService = _rangeServiceProvider.Create();
 

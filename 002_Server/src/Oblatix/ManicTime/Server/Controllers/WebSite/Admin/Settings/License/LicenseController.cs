@@ -63,7 +63,7 @@ public class LicenseController : Controller
 
         // Both inputs are trimmed, so pasted whitespace does not make a valid key fail; null
         // inputs pass through as null.
-        var checkResult = _licenseDataProvider.Get(licenseName?.Trim(), licenseKey?.Trim());
+        var checkResult = _licenseDataProvider.GetLicenseLimits(licenseName?.Trim(), licenseKey?.Trim());
         if (checkResult == null)
             return LicenseCheckResult.InvalidLicenseKey;
 

@@ -64,7 +64,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                     if (parts.Length != 2) return ClientValidStatus.Invalid;
                     if (!updateClientPassword)
                     {
-                        var deployment = settings.GetDeploymentFile();
+                        var deployment = settings.GetDeploymentContent();
                         deployment.LogAllPropertiesOfObject(false);
                         clientPassword = deployment?.Server?.Password;
                     }

@@ -274,8 +274,8 @@ public class SetupObsoleteController : Controller
 
 		if (!updatePassword)
 		{
-			if (!string.IsNullOrEmpty(newDeploymentFile.Database?.Password))
-				newDeploymentFile.Database.Password = previous?.Database?.Password;
+			newDeploymentFile.Database ??= new DatabaseSettings();
+			newDeploymentFile.Database.Password = previous?.Database?.Password;
 		}
 		DeploymentFileSanitizer.Normalize(newDeploymentFile);
 		if (!_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))

@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
-using Oblatix.ManicTime.Shared.Reporting.Visual;
 using Oblatix.ManicTime.Shared.Time;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Leave.Models;
+
+public record LeavesViewModel(LeaveViewModel[] Leaves);

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
+
+public enum LeaveApprovalStatus
+{
+    NotRequired,
+    Pending,
+    Approved,
+    DeleteRequested
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server
+{
+    public class NotFoundException : Exception
+    {
+        public NotFoundException(string message) : base(message)
+        {
+        }
+    }
+}
