@@ -8,6 +8,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Npgsql;
 using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Server.Tests;
 
@@ -57,6 +60,30 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
     }
 
     public T Resolve<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// A request scope of the program's container as the middleware makes it for a signed-in user:
+    /// RequestStore.User, the user's settings scopes and authorization token. Dispose it to end it.
+    /// </summary>
+    public async Task<SignedIn> SignInAsync(ServerUser user)
+    {
+        var scope = Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<RequestStore>().User = user;
+        Services.GetRequiredService<ISettingsScopesAccessor>().Scopes = new[] { SettingsScope.Global, new SettingsScope("User", user.UserId.ToString()) };
+        var token = await Services.GetRequiredService<AuthorizationReader>().CreateAuthorizationTokenAsync(new AuthorizationUser(user.UserId, user.Status, null, 0));
+        return new SignedIn(scope, Services.GetRequiredService<IAuthorizationScopeFactory>().Create(token!));
+    }
+
+    public sealed class SignedIn(IServiceScope scope, IDisposable token) : IDisposable
+    {
+        public T Resolve<T>() where T : notnull => scope.ServiceProvider.GetRequiredService<T>();
+
+        public void Dispose()
+        {
+            token.Dispose();
+            scope.Dispose();
+        }
+    }
 
     public void Sql(string sql, params object[] values)
     {

@@ -1,3 +1,4 @@
+using System.Security;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
@@ -43,6 +44,18 @@ namespace Oblatix.ManicTime.Server.Host
 
             // The sign-in puts the signed-in user into RequestStore.User; the settings scopes and the
             // authorization token of the request are built from it.
+            // A refused operation (AssertAuthorized) answers 403 instead of an error.
+            app.Use(async (context, next) =>
+            {
+                try
+                {
+                    await next(context);
+                }
+                catch (SecurityException) when (!context.Response.HasStarted)
+                {
+                    context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                }
+            });
             app.UseAuthentication();
             app.UseMiddleware<SettingsScopeMiddleware>();
             app.UseMiddleware<AuthorizationScopeMiddleware>();

@@ -21,9 +21,12 @@ public class SettingsServer
 	/// </summary>
 	public static ApprovedTagsType? ApprovedTagTypeMapper(string option)
 	{
-		return Enum.TryParse<ApprovedTagsType>(option?.Trim(), true, out var result) && Enum.IsDefined(result)
-			? result
-			: null;
+		return option?.Trim().ToLowerInvariant() switch
+		{
+			"suggest" => ApprovedTagsType.Suggest,
+			"enforce" => ApprovedTagsType.Enforce,
+			_ => null
+		};
 	}
 }
 
