@@ -59,7 +59,7 @@ namespace Oblatix.ManicTime.Server.Users
             var salt = TripleDesCipher.Encrypt(_tokenGenerator.Generate());
             var securityToken = TripleDesCipher.Encrypt(_tokenGenerator.Generate());
             await _userDatabase.SaveAsync(
-                    user.Update(email, user.DisplayName, email)
+                    user.Update(email, user.DisplayName, email?.ToLowerInvariant())
                         .ResetPasswordHard(user.Password, salt, securityToken),
                     cancellationToken: CancellationToken.None);
 

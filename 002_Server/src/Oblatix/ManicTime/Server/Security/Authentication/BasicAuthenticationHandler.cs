@@ -12,7 +12,8 @@ namespace Oblatix.ManicTime.Server.Security.Authentication
 {
     /// <summary>
     /// HTTP Basic sign-in of the server's own users: the username is matched by user type and
-    /// lower-cased key, the password against the stored hash. The user goes into RequestStore.User.
+    /// lower-cased key, the password against the stored hash; a locked user is refused. The user goes
+    /// into RequestStore.User.
     /// </summary>
     public class BasicAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOptions>
     {
@@ -48,7 +49,7 @@ namespace Oblatix.ManicTime.Server.Security.Authentication
 
             var source = new ManicTimeUser(credentials[0]);
             var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(source.UserType, source.UserKey), Context.RequestAborted)).SingleOrDefault();
-            if (user == null || credentials.Length != 2 || !_passwordHasher.VerifyPassword(user.Password, credentials[1]))
+            if (user == null || user.LockSecret != null || credentials.Length != 2 || !_passwordHasher.VerifyPassword(user.Password, credentials[1]))
                 return AuthenticateResult.Fail("Invalid username or password");
 
             _requestStore.User = user;
