@@ -39,7 +39,7 @@ namespace Oblatix.ManicTime.Server.TagCombinationLists
             CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var userScope = new[] { new SettingsScope("User", userId.ToString()) };
+            var userScope = new[] { SettingsScope.Global, new SettingsScope("User", userId.ToString()) };
             var lines = _globalAppSettings.GetSnapshot(userScope).Get<string[]>(SettingsKey) ?? document.Lines;
             var hash = ReportHelper.CreateKeyHash(string.Join("\n", lines));
             ApplicationLog.WriteDebug($"Tag combination list {hash} ({lines.Length} lines) for user '{userId}, {username}'.");
