@@ -65,13 +65,14 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
     /// A request scope of the program's container as the middleware makes it for a signed-in user:
     /// RequestStore.User, the user's settings scopes and authorization token. Dispose it to end it.
     /// </summary>
-    public async Task<SignedIn> SignInAsync(ServerUser user)
+    /// Not async: the scopes and the token live in AsyncLocals, which must be set in the caller's flow.
+    public Task<SignedIn> SignInAsync(ServerUser user)
     {
         var scope = Services.CreateScope();
         scope.ServiceProvider.GetRequiredService<RequestStore>().User = user;
         Services.GetRequiredService<ISettingsScopesAccessor>().Scopes = new[] { SettingsScope.Global, new SettingsScope("User", user.UserId.ToString()) };
-        var token = await Services.GetRequiredService<AuthorizationReader>().CreateAuthorizationTokenAsync(new AuthorizationUser(user.UserId, user.Status, null, 0));
-        return new SignedIn(scope, Services.GetRequiredService<IAuthorizationScopeFactory>().Create(token!));
+        var token = Services.GetRequiredService<AuthorizationReader>().CreateAuthorizationTokenAsync(new AuthorizationUser(user.UserId, user.Status, null, 0)).GetAwaiter().GetResult();
+        return Task.FromResult(new SignedIn(scope, Services.GetRequiredService<IAuthorizationScopeFactory>().Create(token!)));
     }
 
     public sealed class SignedIn(IServiceScope scope, IDisposable token) : IDisposable

@@ -28,7 +28,7 @@ public class LeaveService
     /// <summary>
     /// The key is the leave owner's user id as a string, so different users never block each other.
     /// </summary>
-    private readonly AsyncLockWithKey _updateLockWithKey = new(true);
+    private static readonly AsyncLockWithKey _updateLockWithKey = new(true);
 
     public LeaveService(
         LeaveDatabase leaveDatabase,
