@@ -9,17 +9,11 @@ namespace Oblatix.ManicTime.Shared.Time
 
         public static TimeSpanSeconds FromTimeSpan(TimeSpan value) => new((long)value.TotalSeconds);
 
-        public TimeSpan ToTimeSpan() => TimeSpan.FromSeconds(TotalSeconds);
-
         public int CompareTo(TimeSpanSeconds other) => TotalSeconds.CompareTo(other.TotalSeconds);
 
         public static bool operator >(TimeSpanSeconds a, TimeSpanSeconds b) => a.TotalSeconds > b.TotalSeconds;
 
         public static bool operator <(TimeSpanSeconds a, TimeSpanSeconds b) => a.TotalSeconds < b.TotalSeconds;
-
-        public static TimeSpanSeconds operator +(TimeSpanSeconds a, TimeSpanSeconds b) => new(a.TotalSeconds + b.TotalSeconds);
-
-        public static TimeSpanSeconds operator -(TimeSpanSeconds a, TimeSpanSeconds b) => new(a.TotalSeconds - b.TotalSeconds);
 
         public static explicit operator long(TimeSpanSeconds value) => value.TotalSeconds;
     }
@@ -27,8 +21,6 @@ namespace Oblatix.ManicTime.Shared.Time
     public static class TimeSpanSecondsExtensions
     {
         public static TimeSpanSeconds ToTimeSpanSeconds(this TimeSpan value) => TimeSpanSeconds.FromTimeSpan(value);
-
-        public static TimeSpanSeconds ToTimeSpanSeconds(this TimeOnly value) => TimeSpanSeconds.FromTimeSpan(value.ToTimeSpan());
 
         public static TimeSpanSeconds ToTimeSpanSeconds(this DateTime value) => TimeSpanSeconds.FromTimeSpan(value.TimeOfDay);
 

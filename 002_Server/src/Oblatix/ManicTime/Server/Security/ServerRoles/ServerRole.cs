@@ -4,7 +4,6 @@ namespace Oblatix.ManicTime.Server.Security.ServerRoles
 {
     public static class DemoUserRole
     {
-        public const int Regular = 0;
         public const int Admin = 1;
     }
 
