@@ -76,6 +76,7 @@ public class AnalyticsTests : IAsyncLifetime
         foreach (var (user, type, from, to, status) in new[] { (1, sick.Id, 4, 5, LeaveApprovalStatus.Approved), (1, vacation.Id, 7, 10, LeaveApprovalStatus.NotRequired), (2, vacation.Id, 5, 5, LeaveApprovalStatus.Pending) })
             await _server.Resolve<LeaveDatabase>().SaveAsync(Leave.CreateNew(u[user].UserId, type, O(from), O(to), status, null), Ct);
         _teamId = (await _server.Resolve<TeamDatabase>().SaveAsync(new Team { Name = "Devs", Members = [new(u[0].UserId), new(u[1].UserId)] }, Ct)).Id;
+        await _server.Resolve<TeamDatabase>().SaveAsync(new Team { Name = "Ann", Members = [new(u[0].UserId)] }, Ct);
     }
 
     public Task DisposeAsync() => _server.DisposeAsync().AsTask();
@@ -105,6 +106,7 @@ public class AnalyticsTests : IAsyncLifetime
         var team = (await Get(_admin, $"attendance?{Q()}&groupBy=2&teamId={_teamId}"))["items"];
         Assert.Equal("Devs", Names(team, "name"));
         Assert.Equal("ann bob", Names(team[0]["users"]));
+        Assert.Equal(14, (await Get(_admin, $"overtime/details?{Q()}&groupBy=2&teamId={_teamId}")).Count());
     }
 
     [Fact]
@@ -129,7 +131,7 @@ public class AnalyticsTests : IAsyncLifetime
     public async Task Overtime_gives_totals_and_daily_rows()
     {
         Assert.Equal(new[] { "admin 0 259200 -259200", "ann 259200 259200 0", "bob 176400 259200 -82800", "cid 230400 194400 36000" },
-            (await Get(_admin, $"overtime?{Q()}&groupBy=1")).Select(a => F(a, "name", "workTime", "expectedWorkTime", "overtime")));
+            (await Get(_admin, $"overtime?{Q()}&groupBy=1&userIds=")).Select(a => F(a, "name", "workTime", "expectedWorkTime", "overtime")));
 
         var rows = await Get(_admin, $"overtime/details?{Q(users: [u[0], u[1]])}&groupBy=0");
         string Figures(int day) => F(Row(rows, day), "workTime", "expectedWorkTime", "overtime", "startTime", "isWeekend", "isWorkFreeDay");

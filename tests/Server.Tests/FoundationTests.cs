@@ -50,6 +50,8 @@ public class FoundationTests
         Assert.Equal(HttpStatusCode.OK, (await server.CreateClient("Admin", "S3cret-pass").GetAsync("/ui-api/migrateBlurToClientSettings")).StatusCode);
         foreach (var client in new[] { server.CreateClient("admin", "wrong"), server.CreateClient("nobody", "S3cret-pass"), server.CreateClient() })
             Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/ui-api/migrateBlurToClientSettings")).StatusCode);
+        await AddUserAsync(server, "arc", "pw", archived: true);
+        Assert.NotEqual(HttpStatusCode.Unauthorized, (await server.CreateClient("arc", "pw").GetAsync("/ui-api/migrateBlurToClientSettings")).StatusCode);
     }
 
     [Fact]

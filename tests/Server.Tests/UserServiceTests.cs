@@ -1,3 +1,4 @@
+using System.Net;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Notifications;
@@ -148,6 +149,11 @@ public class UserServiceTests : IDisposable
         var made = await Us.GetOrCreateUsersAsync([new WindowsUser("S-1-7", "bob"), U("g@x.com")], Ct);
         Assert.Equal(("Windows", "S-1-7", "bob", "", Archived), (made[0].UserType, made[0].UserKey, made[0].Username, made[0].DisplayName, made[0].Status));
         Assert.Equal(invited.UserId, made[1].UserId);
+
+        // Each request has its own UserService; the lock is shared.
+        var requests = await Task.WhenAll(Enumerable.Range(0, 6).Select(_ => Sv.SignInAsync(Admin)));
+        await Task.WhenAll(requests.Select(a => a.Resolve<UserService>().GetOrCreateUserAsync(new WindowsUser("S-1-8", "eve"), Ct)));
+        Assert.Single(await Sv.Resolve<IUserDatabase>().GetAllUsersAsync(Ct), a => a.UserKey == "S-1-8");
     }
 
     [Fact]
@@ -156,6 +162,7 @@ public class UserServiceTests : IDisposable
         await StartAsync();
         var (db, teams, leaves, notes) = (Sv.Resolve<IUserDatabase>(), Sv.Resolve<TeamDatabase>(), Sv.Resolve<LeaveDatabase>(), Sv.Resolve<NotificationService>());
         var closed = await Us.DeactivateAsync(await ActiveAsync("c@x.com"), Ct);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Sv.CreateClient("c@x.com", "Pw-1").GetAsync(Page)).StatusCode);
         Assert.Equal((null, null, closed.HiddenSinceDate), (closed.Token, closed.CookieSecret, (await Us.CloseUserAsync(closed, Ct))!.HiddenSinceDate));
         Assert.NotNull(closed.HiddenSinceDate);
 

@@ -43,7 +43,7 @@ namespace Oblatix.ManicTime.Server.Users
         private readonly EntitlementProvider _licenseReader;
         public bool CanEditUsers => true;
 
-        private readonly AsyncLockWithKey _getOrCreateUserLock = new AsyncLockWithKey(true);
+        private static readonly AsyncLockWithKey _getOrCreateUserLock = new AsyncLockWithKey(true);
 
         public UserService(IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase,
             TeamDatabase teamDatabase, LeaveService leaveService, LeaveTypeDatabase leaveTypeDatabase,

@@ -3,9 +3,9 @@ using Oblatix.ManicTime.Shared.Timelines;
 namespace Oblatix.ManicTime.Server.Reporting.ReportQueries;
 
 /// <summary>
-/// The users whose timelines a report may read.
+/// The users whose timelines a report may read, and the team asked for, if any.
 /// </summary>
-public record TimelineFilter(int[] UserIds)
+public record TimelineFilter(int[] UserIds, int? TeamId = null)
 {
     public bool Matches(Timeline timeline) => UserIds.Contains(timeline.OwnerId);
 }

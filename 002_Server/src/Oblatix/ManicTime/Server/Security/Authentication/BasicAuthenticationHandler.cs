@@ -49,7 +49,7 @@ namespace Oblatix.ManicTime.Server.Security.Authentication
 
             var source = new ManicTimeUser(credentials[0]);
             var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(source.UserType, source.UserKey), Context.RequestAborted)).SingleOrDefault();
-            if (user == null || user.LockSecret != null || credentials.Length != 2 || !_passwordHasher.VerifyPassword(user.Password, credentials[1]))
+            if (user == null || user.LockSecret != null || user.HiddenSinceDate != null || credentials.Length != 2 || !_passwordHasher.VerifyPassword(user.Password, credentials[1]))
                 return AuthenticateResult.Fail("Invalid username or password");
 
             _requestStore.User = user;

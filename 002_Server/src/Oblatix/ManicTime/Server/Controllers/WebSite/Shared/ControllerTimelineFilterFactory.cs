@@ -34,12 +34,12 @@ public class ControllerTimelineFilterFactory
     {
         var currentUser = _requestStore.User ?? throw new InvalidOperationException("Request user not set");
 
-        return new TimelineFilter(await GetUserIdsAsync(operation, teamId, userIds, currentUser.UserId, cancellationToken).ConfigureAwait(false));
+        return new TimelineFilter(await GetUserIdsAsync(operation, teamId, userIds, currentUser.UserId, cancellationToken).ConfigureAwait(false), teamId);
     }
 
     /// <summary>
     /// User ids arrive as strings, one per value or comma separated; values that are not numbers
-    /// match no user. No user ids (null or empty) means no narrowing by ids.
+    /// match no user. No user ids (null, empty or only blank values) means no narrowing by ids.
     /// </summary>
     public async Task<int[]> GetUserIdsAsync(Operation operation, int? teamId, string[]? userIds, int currentUserId, CancellationToken cancellationToken)
     {
@@ -56,9 +56,10 @@ public class ControllerTimelineFilterFactory
             result = result.Where(members.Contains);
         }
 
-        if (userIds is { Length: > 0 })
+        var givenUserIds = userIds?.Where(a => !string.IsNullOrWhiteSpace(a)).ToArray();
+        if (givenUserIds is { Length: > 0 })
         {
-            var ids = userIds
+            var ids = givenUserIds
                 .SelectMany(a => a.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 .Select(a => int.TryParse(a, out var id) ? id : (int?)null)
                 .Where(a => a != null)

@@ -65,7 +65,7 @@ public class GroupDayWorkSummaryReport
             .ToArray();
 
         var activeDays = await GetActiveDaysAsync(query, dayStartShift, cancellationToken).ConfigureAwait(false);
-        var groups = await GetGroupsAsync(query.GroupByUnit, users, cancellationToken).ConfigureAwait(false);
+        var groups = await GetGroupsAsync(query.GroupByUnit, query.TimelineFilter.TeamId, users, cancellationToken).ConfigureAwait(false);
 
         GroupDayWorkSummary CreateSummary(ServerUser user, DateOnly day)
         {
@@ -84,7 +84,7 @@ public class GroupDayWorkSummaryReport
             a => days.ToDictionary(day => day, day => a.Users.Select(user => CreateSummary(user, day)).ToArray()));
     }
 
-    private async Task<(DayWorkSummaryGroup Group, ServerUser[] Users)[]> GetGroupsAsync(GroupByUnit groupByUnit, ServerUser[] users, CancellationToken cancellationToken)
+    private async Task<(DayWorkSummaryGroup Group, ServerUser[] Users)[]> GetGroupsAsync(GroupByUnit groupByUnit, int? teamId, ServerUser[] users, CancellationToken cancellationToken)
     {
         switch (groupByUnit)
         {
@@ -93,8 +93,9 @@ public class GroupDayWorkSummaryReport
             case GroupByUnit.Team:
                 var teams = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
                 // A user is in the group of each team they are a member of; teams without any of the
-                // users give no group.
+                // users give no group, and with a team asked for, only that team gives one.
                 return teams
+                    .Where(a => teamId == null || a.Id == teamId)
                     .OrderBy(a => a.Name)
                     .Select(team => (new DayWorkSummaryGroup(team.Id.ToString(), team.Name, team.Name), users.Where(user => team.Members.Any(m => m.UserId == user.UserId)).ToArray()))
                     .Where(a => a.Item2.Length > 0)
