@@ -71,6 +71,8 @@ public class FoundationTests
         var plainToken = await reader.CreateAuthorizationTokenAsync(new AuthorizationUser(plain.UserId, plain.Status, null, 0));
         Assert.DoesNotContain(Enum.GetValues<Operation>(), plainToken!.IsAuthorized);
         Assert.Null(await reader.CreateAuthorizationTokenAsync(null!));
+        // Outside a request's scope the token is NotSet, which allows nothing.
+        Assert.DoesNotContain(Enum.GetValues<Operation>(), server.Resolve<IAuthorizationTokenAccessor>().Token.IsAuthorized);
 
         // A role given now shows once the cache is older than its age (one minute), not before.
         await server.Resolve<ServerRoleDatabase>().AddMemberAsync(ServerRole.Administrator, plain.UserId, CancellationToken.None);
@@ -113,7 +115,12 @@ public class FoundationTests
         }
 
         Assert.False(await admin.GetFromJsonAsync<bool>("/ui-api/migrateBlurToClientSettings"));
-        await admin.GetAsync("/ui-api/migrateBlurToClientSettings/delete");
+        // Only a POST by a user allowed to edit settings deletes it.
+        await AddUserAsync(server, "o@x.com", "pw");
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await admin.GetAsync("/ui-api/migrateBlurToClientSettings/delete")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.CreateClient("o@x.com", "pw").PostAsync("/ui-api/migrateBlurToClientSettings/delete", null)).StatusCode);
+        Assert.False(await admin.GetFromJsonAsync<bool>("/ui-api/migrateBlurToClientSettings"));
+        await admin.PostAsync("/ui-api/migrateBlurToClientSettings/delete", null);
         Assert.True(await admin.GetFromJsonAsync<bool>("/ui-api/migrateBlurToClientSettings"));
         // The release date is fixed by a lower layer that forbids overriding it.
         Assert.Equal("2022-10-01", server.Resolve<GlobalAppSettings>().GetSnapshot().Get<string>("application.releaseDate"));

@@ -72,6 +72,12 @@ public class LeaveTests : IDisposable
         var all = await Json(admin, "leaveType/allAdmin");
         Assert.Equal((1, true, true), (all["types"]!.Count(), (bool)all["isApprovalRequired"]!, (bool)all["contentEditorExists"]!));
 
+        // A user without the right to edit settings changes nothing.
+        var plain = server.CreateClient((await FoundationTests.AddUserAsync(server, "u@x.com", "pw")).Username, "pw");
+        foreach (var url in new[] { "saveApprovalRequired?approvalRequired=false", "edit?name=X", $"delete?id={id}" })
+            Assert.Equal(403, (int)(await plain.PostAsync("/ui-api/leaveType/" + url, null)).StatusCode);
+        Assert.Equal((1, true), ((all = await Json(admin, "leaveType/allAdmin"))["types"]!.Count(), (bool)all["isApprovalRequired"]!));
+
         await PostAsync(admin, $"leaveType/delete?id={id}");
         Assert.Empty((await Json(admin, "leaveType/allAdmin"))["types"]!);
         Assert.Empty(await AllAsync());

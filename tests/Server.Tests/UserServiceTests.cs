@@ -27,14 +27,16 @@ public class UserServiceTests : IDisposable
     private ServerUser Admin = null!;
     private readonly string Data = Directory.CreateTempSubdirectory().FullName;
 
-    // A signed-in administrator; no licence is stored: one seat.
-    private async Task StartAsync(bool archived = false)
+    // A signed-in administrator; no licence is stored: one seat. Not async, so that the token is
+    // set in the test's own flow.
+    private Task StartAsync(bool archived = false)
     {
         Sv = new ServerFactory(new() { ["DataFolder"] = Data });
         Sv.CreateClient();
-        Admin = await FoundationTests.AddUserAsync(Sv, "admin@x.com", "pw", ServerRole.Administrator, archived);
-        _me = await Sv.SignInAsync(Admin);
+        Admin = FoundationTests.AddUserAsync(Sv, "admin@x.com", "pw", ServerRole.Administrator, archived).GetAwaiter().GetResult();
+        _me = Sv.SignInAsync(Admin).GetAwaiter().GetResult();
         Us = _me.Resolve<UserService>();
+        return Task.CompletedTask;
     }
 
     public void Dispose()
@@ -162,7 +164,6 @@ public class UserServiceTests : IDisposable
         await StartAsync();
         var (db, teams, leaves, notes) = (Sv.Resolve<IUserDatabase>(), Sv.Resolve<TeamDatabase>(), Sv.Resolve<LeaveDatabase>(), Sv.Resolve<NotificationService>());
         var closed = await Us.DeactivateAsync(await ActiveAsync("c@x.com"), Ct);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Sv.CreateClient("c@x.com", "Pw-1").GetAsync(Page)).StatusCode);
         Assert.Equal((null, null, closed.HiddenSinceDate), (closed.Token, closed.CookieSecret, (await Us.CloseUserAsync(closed, Ct))!.HiddenSinceDate));
         Assert.NotNull(closed.HiddenSinceDate);
 
@@ -195,6 +196,8 @@ public class UserServiceTests : IDisposable
         await db.SaveAsync(marked.Delete(), Ct);
         await Us.RemoveAllDeletedUserReferencesAsync(Ct);
         Assert.Equal([Admin.UserId, closed.UserId], (await db.GetAllUsersAsync(Ct)).Select(a => a.UserId));
+        // Last: a request in this flow ends the signed-in scope's token.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Sv.CreateClient("c@x.com", "Pw-1").GetAsync(Page)).StatusCode);
     }
 
     [Fact]

@@ -29,9 +29,9 @@ public static class AuthorizationTokenExtensions
 
     public static bool IsAuthorized(this AuthorizationToken token, ResourceKey resourceKey, Operation operation)
     {
-        // A token equal to NotSet passes every check for any resource and operation; otherwise the
-        // resource must be present and hold the operation.
-        return token == AuthorizationToken.NotSet || (token.AuthorizedOperations.TryGetValue(resourceKey, out var operations) && operations.Contains(operation));
+        // The resource must be present and hold the operation, so NotSet, with empty maps, passes
+        // no check.
+        return token.AuthorizedOperations.TryGetValue(resourceKey, out var operations) && operations.Contains(operation);
     }
 
 

@@ -60,9 +60,9 @@ public partial class UserService : IUserService
                     return new GetOrCreateUserResult(user, false);
                 }
 
-                // A null source username is treated as empty, so a null never counts as a change
+                // A null source username keeps the stored one, so a null never counts as a change
                 // and causes no needless save.
-                if (user.Username != (userSource.Username ?? ""))
+                if (user.Username != (userSource.Username ?? user.Username))
                 {
                     user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);
                 }

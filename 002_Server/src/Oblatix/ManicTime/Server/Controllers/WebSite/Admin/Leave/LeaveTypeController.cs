@@ -51,6 +51,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Leave
             {
                 return;
             }
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditSettings);
 
             LeaveType leaveType;
             if (id != null)
@@ -73,6 +74,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Leave
             {
                 return;
             }
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditSettings);
 
             var leaves = await _leaveDatabase.GetAllAsync(CancellationToken.None).ConfigureAwait(false);
             var ids = leaves.Where(a => a.LeaveTypeId == id).Select(a => a.Id).ToArray();
@@ -96,6 +98,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Leave
         [Route("saveApprovalRequired")]
         public async Task SaveApprovalRequired(bool approvalRequired)
         {
+            if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
+            {
+                return;
+            }
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditSettings);
+
             IGlobalAppSettingsUpdater updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
             using (updater)
             {

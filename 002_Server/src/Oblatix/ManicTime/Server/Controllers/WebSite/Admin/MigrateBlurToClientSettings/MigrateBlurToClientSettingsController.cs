@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Microsoft.AspNetCore.Authorization;
@@ -13,11 +14,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.MigrateBlurToClient
     {
         private readonly GlobalAppSettings _globalAppSettings;
         private readonly IMultitenancySettings _multitenancySettings;
+        private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
 
-        public MigrateBlurToClientSettingsController(GlobalAppSettings globalAppSettings, IMultitenancySettings multitenancySettings)
+        public MigrateBlurToClientSettingsController(GlobalAppSettings globalAppSettings, IMultitenancySettings multitenancySettings, IAuthorizationTokenAccessor authorizationTokenAccessor)
         {
             _globalAppSettings = globalAppSettings;
             _multitenancySettings = multitenancySettings;
+            _authorizationTokenAccessor = authorizationTokenAccessor;
         }
 
         [HttpGet]
@@ -27,10 +30,14 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.MigrateBlurToClient
             return value == null;
         }
 
-        [HttpGet]
+        [HttpPost]
         [Route("delete")]
         public async Task Delete()
         {
+            if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
+                return;
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditSettings);
+
             IGlobalAppSettingsUpdater updater = _multitenancySettings.Enabled
                 ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
                 : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);

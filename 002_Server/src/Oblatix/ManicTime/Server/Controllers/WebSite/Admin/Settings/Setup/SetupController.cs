@@ -118,7 +118,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                         server.Username = model.ClientUsername.Trim();
 
                         var users = await _userDatabase.GetAsync(
-                            UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", model.ClientUsername.ToLower()),
+                            UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", server.Username.ToLower()),
                             CancellationToken.None);
 
                         var user = users.SingleOrDefault(a => a.LockSecret == null);
