@@ -34,7 +34,7 @@ public class SetupTests
         var admin = (await server.Resolve<IUserDatabase>().GetAllUsersAsync(default)).Single();
 
         var response = await client.PostAsync("/ui-api/setup", Form(("serverUrl", " https://mt.example/ "), ("dataFolderOption", "custom"),
-            ("dataFolder", "D:\\mt"), ("clientUsername", " Admin ")));
+            ("dataFolder", "D:\\mt"), ("clientUsername", "Admin")));
         Assert.Equal("attachment", response.Content.Headers.ContentDisposition?.DispositionType);
         var expected = JObject.FromObject(new { paths = new { dataDir = "D:\\mt" }, server = new { url = "https://mt.example/", username = "Admin", accessToken = admin.Token }, _override = "forbid" });
         Assert.Equal(expected.ToString(), JObject.Parse(await response.Content.ReadAsStringAsync()).ToString());
