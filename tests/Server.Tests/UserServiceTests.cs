@@ -164,6 +164,7 @@ public class UserServiceTests : IDisposable
         await StartAsync();
         var (db, teams, leaves, notes) = (Sv.Resolve<IUserDatabase>(), Sv.Resolve<TeamDatabase>(), Sv.Resolve<LeaveDatabase>(), Sv.Resolve<NotificationService>());
         var closed = await Us.DeactivateAsync(await ActiveAsync("c@x.com"), Ct);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Sv.CreateClient("c@x.com", "Pw-1").GetAsync(Page)).StatusCode);
         Assert.Equal((null, null, closed.HiddenSinceDate), (closed.Token, closed.CookieSecret, (await Us.CloseUserAsync(closed, Ct))!.HiddenSinceDate));
         Assert.NotNull(closed.HiddenSinceDate);
 
@@ -196,8 +197,6 @@ public class UserServiceTests : IDisposable
         await db.SaveAsync(marked.Delete(), Ct);
         await Us.RemoveAllDeletedUserReferencesAsync(Ct);
         Assert.Equal([Admin.UserId, closed.UserId], (await db.GetAllUsersAsync(Ct)).Select(a => a.UserId));
-        // Last: a request in this flow ends the signed-in scope's token.
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Sv.CreateClient("c@x.com", "Pw-1").GetAsync(Page)).StatusCode);
     }
 
     [Fact]
