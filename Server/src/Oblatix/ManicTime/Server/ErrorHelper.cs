@@ -21,7 +21,7 @@ namespace Oblatix.ManicTime.Server
 
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
         {
-            var timelineDescription = await CreateTimelineAsync(timelineKey, cancellationToken)
+            var timelineDescription = await GetTimelineDescriptionAsync(timelineKey, cancellationToken)
                 .ConfigureAwait(false);
             if (timelineDescription == null)
             {
@@ -32,7 +32,7 @@ namespace Oblatix.ManicTime.Server
                    $"{timelineDescription.Item2}, {timelineDescription.Item3}, {timelineDescription.Item4}. {ex}";
         }
 
-        private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey,
+        private async Task<Tuple<string, string, string, string>> GetTimelineDescriptionAsync(string timelineKey,
             CancellationToken cancellationToken)
         {
             try

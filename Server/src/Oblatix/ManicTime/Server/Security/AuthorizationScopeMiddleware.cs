@@ -22,10 +22,10 @@ namespace Oblatix.ManicTime.Server.Security
             IAuthorizationScopeFactory authorizationScopeFactory)
         {   
             var user = requestStore.CreateAuthorizationUser(); 
-            var authInfo = await authorizationReader.CreateAuthorizationTokenAsync(user);                      
+            var authorizationToken = await authorizationReader.CreateAuthorizationTokenAsync(user);                      
             // The scope wraps the rest of the pipeline, so the token holds for all later handlers
             // and is disposed even if they throw.
-            using (authorizationScopeFactory.Create(authInfo))
+            using (authorizationScopeFactory.Create(authorizationToken))
             {
                 await _next.Invoke(context);
             }

@@ -41,7 +41,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
         }
 
-        private async Task RemoveUserSromCustomWorkTimesAsync(int userId, CancellationToken cancellationToken)
+        private async Task RemoveUserFromCustomWorkTimesAsync(int userId, CancellationToken cancellationToken)
         {
             var snapshot = _globalAppSettings.GetSnapshot();
 

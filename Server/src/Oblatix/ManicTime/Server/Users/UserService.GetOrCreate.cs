@@ -85,7 +85,7 @@ public partial class UserService : IUserService
     {
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
         // The license check runs once per call and applies to every user in the result.
-        var usersOperatinBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false)));
-        return users.ToDictionary(a => a.UserId, a => (IReadOnlySet<ServerUserOperation>)usersOperatinBuilder.GetAllowedOperations(a));
+        var usersOperationsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false)));
+        return users.ToDictionary(a => a.UserId, a => (IReadOnlySet<ServerUserOperation>)usersOperationsBuilder.GetAllowedOperations(a));
     }
 }

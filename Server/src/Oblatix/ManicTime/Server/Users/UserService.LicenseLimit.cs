@@ -38,7 +38,7 @@ public IUserSource CreateUserSource(string username, string? displayName = null,
         => RemoveAllUserReferences(userId, cancellationToken);
 
     private Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
-        => RemoveUserSromCustomWorkTimesAsync(userId, cancellationToken);
+        => RemoveUserFromCustomWorkTimesAsync(userId, cancellationToken);
 
     private Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
         => DeleteAllUserTimelinesAsync(userId, cancellationToken);

@@ -49,17 +49,17 @@ namespace Oblatix.ManicTime.Server.Users
         {
             using var profilerItem = Profiler.Task(nameof(UserService) + "." + nameof(UnlockUserAsync));
 
-            var u = (ManicTimeUser)user;
+            var manicTimeUser = (ManicTimeUser)user;
 
-            if (string.IsNullOrEmpty(u.LockSecret)
-                || string.IsNullOrEmpty(u.Password)
-                || string.IsNullOrEmpty(u.Token)
-                || string.IsNullOrEmpty(u.CookieSecret))
+            if (string.IsNullOrEmpty(manicTimeUser.LockSecret)
+                || string.IsNullOrEmpty(manicTimeUser.Password)
+                || string.IsNullOrEmpty(manicTimeUser.Token)
+                || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
             {
                 throw new ArgumentException("UnlockUser arguments are missing.");
             }
 
-            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), CancellationToken.None).ConfigureAwait(false);
+            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false);
 
             var serverUser = users.SingleOrDefault();
 
@@ -68,18 +68,18 @@ namespace Oblatix.ManicTime.Server.Users
                 return null;
             }
 
-            if (!LockSecretMatches(TripleDesCipher.Decrypt(serverUser.LockSecret), u.LockSecret))
+            if (!LockSecretMatches(TripleDesCipher.Decrypt(serverUser.LockSecret), manicTimeUser.LockSecret))
             {
                 return null;
             }
 
-            var passwordHash = _passwordHasher.HashPassword(u.Password);
-            var tokenHash = TripleDesCipher.Encrypt(u.Token);
-            var cookieSecretHash = TripleDesCipher.Encrypt(u.CookieSecret);
+            var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
+            var tokenHash = TripleDesCipher.Encrypt(manicTimeUser.Token);
+            var cookieSecretHash = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
 
-            var s = serverUser.Unlock(passwordHash, tokenHash, cookieSecretHash);
+            var unlockedUser = serverUser.Unlock(passwordHash, tokenHash, cookieSecretHash);
 
-            return await _userDatabase.SaveAsync(s, cancellationToken).ConfigureAwait(false);
+            return await _userDatabase.SaveAsync(unlockedUser, cancellationToken).ConfigureAwait(false);
         }
 
         private static bool LockSecretMatches(string? expected, string actual)

@@ -10,8 +10,8 @@ namespace Oblatix.ManicTime.Server.Users
     {
         public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(this IUserService userService, ServerUser user, int currentUserId, CancellationToken cancellationToken = default)
         {
-            var v = await userService.GetAllowedOperationsAsync(new[] { user }, currentUserId, cancellationToken).ConfigureAwait(false);
-            return v.Single().Value;
+            var operationsByUserId = await userService.GetAllowedOperationsAsync(new[] { user }, currentUserId, cancellationToken).ConfigureAwait(false);
+            return operationsByUserId.Single().Value;
         }
     }
 }

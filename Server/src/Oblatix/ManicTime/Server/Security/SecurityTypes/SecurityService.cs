@@ -39,11 +39,11 @@ namespace Oblatix.ManicTime.Server.Security.SecurityTypes
         /// </summary>
         private class SecurityService : ISecurityService
         {
-            private readonly SecurityServiceFactory _f;
+            private readonly SecurityServiceFactory _factory;
 
             public SecurityService(SecurityServiceFactory factory)
             {
-                _f = factory;
+                _factory = factory;
             }
 
             public async Task<AddAdministratorResult> AddAdministratorAsync(string? username, string? password, CancellationToken cancellationToken)
@@ -52,14 +52,14 @@ namespace Oblatix.ManicTime.Server.Security.SecurityTypes
                     return AddAdministratorResult.InvalidArguments;
 
                 var source = new ManicTimeUser(username.Trim());
-                var existing = await _f._userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(source.UserType, source.UserKey), cancellationToken).ConfigureAwait(false);
+                var existing = await _factory._userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(source.UserType, source.UserKey), cancellationToken).ConfigureAwait(false);
                 if (existing.Any())
                     return AddAdministratorResult.AlreadyExists;
 
-                var user = await _f._userDatabase.SaveAsync(ServerUser.CreateNew(source.UserType, source.UserKey, source.Username!, source.Username!,
-                    _f._passwordHasher.HashPassword(password), TripleDesCipher.Encrypt(_f._tokenGenerator.Generate()),
-                    TripleDesCipher.Encrypt(_f._tokenGenerator.Generate()), null, (int)ServerUserStatus.Active, null), cancellationToken).ConfigureAwait(false);
-                await _f._serverRoleDatabase.AddMemberAsync(ServerRole.Administrator, user.UserId, cancellationToken).ConfigureAwait(false);
+                var user = await _factory._userDatabase.SaveAsync(ServerUser.CreateNew(source.UserType, source.UserKey, source.Username!, source.Username!,
+                    _factory._passwordHasher.HashPassword(password), TripleDesCipher.Encrypt(_factory._tokenGenerator.Generate()),
+                    TripleDesCipher.Encrypt(_factory._tokenGenerator.Generate()), null, (int)ServerUserStatus.Active, null), cancellationToken).ConfigureAwait(false);
+                await _factory._serverRoleDatabase.AddMemberAsync(ServerRole.Administrator, user.UserId, cancellationToken).ConfigureAwait(false);
                 return AddAdministratorResult.OK;
             }
         }

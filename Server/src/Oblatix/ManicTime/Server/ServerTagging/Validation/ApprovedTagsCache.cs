@@ -24,7 +24,7 @@ namespace Oblatix.ManicTime.Server.ServerTagging.Validation
 
     public ApprovedTag[] GetOrCreate((string, string[]) tagCombinationsWithHash, Func<string[], ApprovedTag[]> createValue)
     {
-      var (hash, timelineProperties) = tagCombinationsWithHash;
+      var (hash, tagCombinations) = tagCombinationsWithHash;
       // createValue runs inside the lock, so a slow parse blocks every other caller, but each hash
       // is parsed only once while it is cached.
       lock (_syncRoot)
@@ -32,7 +32,7 @@ namespace Oblatix.ManicTime.Server.ServerTagging.Validation
         if (_approvedTagsCache.TryGetValue(hash, out var value))
           return value;
 
-        value = createValue(timelineProperties);
+        value = createValue(tagCombinations);
         _approvedTagsCache.Add(hash, value);
 
         return value;

@@ -32,11 +32,11 @@ namespace Oblatix.ManicTime.Server.ServerTagging.Validation
 
     public ApprovedTag[] GetApprovedTags((string, string[]) tagCombinationsWithHash)
     {
-      return _approvedTagsCache.GetOrCreate(tagCombinationsWithHash, timelineProperties =>
+      return _approvedTagsCache.GetOrCreate(tagCombinationsWithHash, tagCombinations =>
       {
         // Lines that ApprovedTag.Parse returns null for are dropped silently, so an all-invalid
         // list yields an empty array.
-        return timelineProperties
+        return tagCombinations
           .Select(ApprovedTag.Parse)
           .Where(c => c != null)
           .ToArray();
@@ -49,10 +49,10 @@ namespace Oblatix.ManicTime.Server.ServerTagging.Validation
       var tagCombinationListDocument = await _tagCombinationListService.GetAsync(cancellationToken).ConfigureAwait(false);
       // Requires a signed-in user in the request store; the combinations returned carry the hash
       // used as the cache key.
-      var timelineProperties = await _tagCombinationListService
+      var userTagCombinations = await _tagCombinationListService
         .GetUserTagCombinationsAsync(tagCombinationListDocument, _requestStore.User.UserId, _requestStore.User.Username, cancellationToken).ConfigureAwait(false);
 
-      return GetApprovedTagsContainer(timelineProperties);
+      return GetApprovedTagsContainer(userTagCombinations);
     }
 
 

@@ -114,7 +114,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Leave
 
         [HttpGet]
         [Route("allAdmin")]
-        public async Task<LeaveViewModelAdmin> SaveApprovalRequired(CancellationToken cancellationToken)
+        public async Task<LeaveViewModelAdmin> GetAllAdmin(CancellationToken cancellationToken)
         {
             bool approvalRequired = _globalAppSettings.GetSnapshot().GetLeaveApprovalRequired();
             LeaveType[] leaveTypes = await _leaveTypeDatabase.GetAllAsync(cancellationToken);

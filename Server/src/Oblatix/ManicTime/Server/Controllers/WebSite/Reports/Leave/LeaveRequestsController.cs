@@ -13,14 +13,14 @@ public class LeaveRequestsController : Controller
 {
     private readonly RequestStore _requestStore;
     private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
-    private readonly LeaveRequestsControllerService _leaveRequestsController;
+    private readonly LeaveRequestsControllerService _leaveRequestsControllerService;
     private readonly LeaveOfAbsence.LeaveService _leaveService;
 
-    public LeaveRequestsController(RequestStore requestStore, IAuthorizationTokenAccessor authorizationTokenAccessor, LeaveRequestsControllerService leaveRequestsController, LeaveOfAbsence.LeaveService leaveService)
+    public LeaveRequestsController(RequestStore requestStore, IAuthorizationTokenAccessor authorizationTokenAccessor, LeaveRequestsControllerService leaveRequestsControllerService, LeaveOfAbsence.LeaveService leaveService)
     {
         _requestStore = requestStore;
         _authorizationTokenAccessor = authorizationTokenAccessor;
-        _leaveRequestsController = leaveRequestsController;
+        _leaveRequestsControllerService = leaveRequestsControllerService;
         _leaveService = leaveService;
     }
 
@@ -29,7 +29,7 @@ public class LeaveRequestsController : Controller
     {
         _authorizationTokenAccessor.Token!.AssertAuthorized(Operation.EditLeave);
 
-        return new Models.LeavesViewModel(await _leaveRequestsController.GetLeaveRequestsForApproverAsync(_requestStore.User.UserId, year, cancellationToken));
+        return new Models.LeavesViewModel(await _leaveRequestsControllerService.GetLeaveRequestsForApproverAsync(_requestStore.User.UserId, year, cancellationToken));
     }
 
     [HttpGet("getAllUnapproved")]
@@ -37,7 +37,7 @@ public class LeaveRequestsController : Controller
     {
         _authorizationTokenAccessor.Token!.AssertAuthorized(Operation.EditLeave);
 
-        return new Models.LeavesViewModel(await _leaveRequestsController.GetAllUnapprovedLeaveRequestsForApproverAsync(_requestStore.User.UserId, cancellationToken));
+        return new Models.LeavesViewModel(await _leaveRequestsControllerService.GetAllUnapprovedLeaveRequestsForApproverAsync(_requestStore.User.UserId, cancellationToken));
     }
 
     [HttpPost("setApproved")]

@@ -53,9 +53,9 @@ public class SetupObsoleteController : Controller
 	[Route("checkUser")]
 	public bool CheckUser(string clientUsername, string clientPassword, bool updateClientPassword)
 	{
-		var ordinaryAuth = _authorizationTokenAccessor.Token
+		var modifyNotAllowed = _authorizationTokenAccessor.Token
 			.IsAuthorized(Operation.ModifyNotAllowed);
-		if (ordinaryAuth)
+		if (modifyNotAllowed)
 			return true;
 
 		try
@@ -149,7 +149,7 @@ public class SetupObsoleteController : Controller
 		file.General.AllowEdit = allowUserSettingsEdit;
 		file.Tracking.AllowOffTheRecord = allowUserOffTheRecord;
 
-		ParseJsonTackingSchedule(file,
+		ParseJsonTrackingSchedule(file,
 			trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
 
 		file.PrivacyAndNotifications.ComingFromAwayNotification = showAwayView && !hideIcon;
@@ -299,7 +299,7 @@ public class SetupObsoleteController : Controller
 			.Select(a => a.Trim()).ToArray();
 	}
 
-	private void ParseJsonTackingSchedule(JsonDeploymentFile file, bool trackingScheduleEnabled, string[] trackingScheduleWeekdays, string trackingScheduleFrom, string trackingScheduleTo)
+	private void ParseJsonTrackingSchedule(JsonDeploymentFile file, bool trackingScheduleEnabled, string[] trackingScheduleWeekdays, string trackingScheduleFrom, string trackingScheduleTo)
 	{
 		if (!trackingScheduleEnabled || trackingScheduleWeekdays is null)
 			return;

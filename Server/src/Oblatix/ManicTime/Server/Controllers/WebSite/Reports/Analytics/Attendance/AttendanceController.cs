@@ -166,10 +166,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
         /// The legend is built from the finished items, so the items must be created before the
         /// legend.
         /// </summary>
-        public static AttendanceDetailsViewModel CreateFromResult(Date fromDate, Date toDate, int minActiveTimeInSeconds, int attendanceFilter, RangeService rangeService, Leave.Models.LeaveWithUserAndDateTime[] leaves, bool isSingleUSer, LeaveControllerService leaveControllerService, WorkFreeDay[] workFreeDays, Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>> groupedDayWorkSummaries, DayStartShift dayStartShift)
+        public static AttendanceDetailsViewModel CreateFromResult(Date fromDate, Date toDate, int minActiveTimeInSeconds, int attendanceFilter, RangeService rangeService, Leave.Models.LeaveWithUserAndDateTime[] leaves, bool isSingleUser, LeaveControllerService leaveControllerService, WorkFreeDay[] workFreeDays, Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>> groupedDayWorkSummaries, DayStartShift dayStartShift)
         {
             var items = AttendanceDetailsViewModelItem.CreateFromResult(fromDate, toDate, minActiveTimeInSeconds, rangeService,
-                leaves, attendanceFilter, isSingleUSer, workFreeDays, groupedDayWorkSummaries, dayStartShift);
+                leaves, attendanceFilter, isSingleUser, workFreeDays, groupedDayWorkSummaries, dayStartShift);
 
             var legend = leaveControllerService.CreateAttendanceLegendData(items);
 

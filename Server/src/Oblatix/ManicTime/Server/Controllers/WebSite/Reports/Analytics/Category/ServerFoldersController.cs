@@ -31,10 +31,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Categor
 		private readonly ManicTime.Shared.Categories.ICategoryDatabase _categoryDatabase;
 		private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
 
-		public ServerFoldersController(ManicTime.Shared.Categories.ICategoryDatabase CategoryDatabase,
+		public ServerFoldersController(ManicTime.Shared.Categories.ICategoryDatabase categoryDatabase,
 			IAuthorizationTokenAccessor authorizationTokenAccessor)
 		{
-			_categoryDatabase = CategoryDatabase;
+			_categoryDatabase = categoryDatabase;
 			_authorizationTokenAccessor = authorizationTokenAccessor;
 		}
 

@@ -19,10 +19,10 @@ public class LeaveChartViewModel
         var leavesGroupedByType = leavesByDate.GroupBy(a => a.Type).ToArray();
         var items = new List<LeaveChartViewModelItem>();
 
-        foreach (var leavesBySubtype in leavesGroupedByDate)
+        foreach (var leavesOfDate in leavesGroupedByDate)
         {
-            var one = leavesBySubtype.First();
-            items.Add(new LeaveChartViewModelItem(one.Date, WorkFreeDayModel.Create(workFreeDays.FirstOrDefault(a => a.Date == DateOnly.FromDateTime(one.Date))), one.IsWeekend, GetLeaveTypesWithUsers(leavesBySubtype.GroupBy(a=>a.Type?.Name)), one.LeaveApproved));
+            var one = leavesOfDate.First();
+            items.Add(new LeaveChartViewModelItem(one.Date, WorkFreeDayModel.Create(workFreeDays.FirstOrDefault(a => a.Date == DateOnly.FromDateTime(one.Date))), one.IsWeekend, GetLeaveTypesWithUsers(leavesOfDate.GroupBy(a=>a.Type?.Name)), one.LeaveApproved));
         }
         var headerItems = leavesGroupedByType.Select(a => new LeaveChartViewModelHeaderItem
         {
@@ -38,15 +38,15 @@ public class LeaveChartViewModel
 
     private static LeaveTypeWithUsernames[] GetLeaveTypesWithUsers(IEnumerable<IGrouping<string, LeavesByDate>> groups)
     {
-        var arr = new List<LeaveTypeWithUsernames>();
+        var leaveTypesWithUsernames = new List<LeaveTypeWithUsernames>();
         foreach (var one in groups)
         {
             var first = one.First();
-            arr.Add(new LeaveTypeWithUsernames(
+            leaveTypesWithUsernames.Add(new LeaveTypeWithUsernames(
                 first.Type,
                 one.Where(item => item.Type?.Color == first.Type?.Color).Select(item => item.DisplayName).ToArray(),first.LeaveId
             ));
         }
-        return arr.ToArray();
+        return leaveTypesWithUsernames.ToArray();
     }
 }
