@@ -3,28 +3,28 @@
 // throws NotSupportedException.
 internal sealed class HuffmanTable
 {
-    public bool oxp => throw new NotSupportedException();
-    public int oxq => throw new NotSupportedException();
-    public HuffmanTable oxr => throw new NotSupportedException();
-    public HuffmanTable oxs => throw new NotSupportedException();
+    public bool IsLeaf => throw new NotSupportedException();
+    public int Symbol => throw new NotSupportedException();
+    public HuffmanTable Zero => throw new NotSupportedException();
+    public HuffmanTable One => throw new NotSupportedException();
 }
 
 internal sealed class HuffmanTableSet
 {
-    public HuffmanTable oxt => throw new NotSupportedException();
-    public HuffmanTable oxu => throw new NotSupportedException();
+    public HuffmanTable Literals => throw new NotSupportedException();
+    public HuffmanTable Distances => throw new NotSupportedException();
 }
 
 internal static class DeflateTables
 {
-    public static HuffmanTableSet owi => throw new NotSupportedException();
-    public static int[] owj => throw new NotSupportedException();
-    public static int[] owm => throw new NotSupportedException();
-    public static int[] own => throw new NotSupportedException();
+    public static HuffmanTableSet FixedTables => throw new NotSupportedException();
+    public static int[] CodeLengthOrder => throw new NotSupportedException();
+    public static int[] DistanceBase => throw new NotSupportedException();
+    public static int[] DistanceExtraBits => throw new NotSupportedException();
 
-    public static HuffmanCode[] owq(int[] codeLengths) => throw new NotSupportedException();
-    public static void owr(HuffmanCode[] codes) => throw new NotSupportedException();
-    public static HuffmanTableSet ows(HuffmanCode[] literalCodes, HuffmanCode[] distanceCodes) => throw new NotSupportedException();
-    public static HuffmanTable owt(HuffmanCode[] codes) => throw new NotSupportedException();
-    public static void owv(int symbol, out int length, out int extraBits) => throw new NotSupportedException();
+    public static HuffmanCode[] CreateCodes(int[] codeLengths) => throw new NotSupportedException();
+    public static void AssignCodes(HuffmanCode[] codes) => throw new NotSupportedException();
+    public static HuffmanTableSet BuildTableSet(HuffmanCode[] literalCodes, HuffmanCode[] distanceCodes) => throw new NotSupportedException();
+    public static HuffmanTable BuildTable(HuffmanCode[] codes) => throw new NotSupportedException();
+    public static void GetLengthBase(int symbol, out int length, out int extraBits) => throw new NotSupportedException();
 }

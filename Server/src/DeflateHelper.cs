@@ -78,14 +78,14 @@ internal sealed class DeflateHelper {
         this.endOfBlock = true;
       } else if (this.blockType == 6) {
         this.storedRemaining = 0;
-        this.tables = DeflateTables.owi;
+        this.tables = DeflateTables.FixedTables;
         this.endOfBlock = false;
       } else if (this.blockType == 5) {
         HuffmanCode[] literalCodes;
         HuffmanCode[] distanceCodes;
         this.ReadDynamicCodes(this.bitReader, out literalCodes, out distanceCodes);
         this.storedRemaining = 0;
-        this.tables = DeflateTables.ows(literalCodes, distanceCodes);
+        this.tables = DeflateTables.BuildTableSet(literalCodes, distanceCodes);
         this.endOfBlock = false;
       }
       this.blockEndBits = this.bitReader.totalBitsRead;
@@ -109,7 +109,7 @@ internal sealed class DeflateHelper {
         }
         if (count > 0) {
           do {
-            int symbol = DecodeSymbol(this.bitReader, this.tables.oxt);
+            int symbol = DecodeSymbol(this.bitReader, this.tables.Literals);
             this.endOfBlock = symbol == 256;
             if (this.endOfBlock) {
               break;
@@ -122,7 +122,7 @@ internal sealed class DeflateHelper {
             }
             if (symbol <= 285) {
               int length = ReadLength(this.bitReader, symbol);
-              int distance = ReadDistance(this.bitReader, this.tables.oxu);
+              int distance = ReadDistance(this.bitReader, this.tables.Distances);
               this.pendingDistance = distance;
               this.pendingLength = length;
               this.CopyMatch(buffer, ref offset, ref count);
@@ -152,9 +152,9 @@ internal sealed class DeflateHelper {
 
     public bool SkipBytes(int count) {
       byte[] array = new byte[1024];
-      int num;
-      while (count > 0 && (num = this.ReadDecompressed(array, 0, global::System.Math.Min(1024, count))) > 0) {
-        count -= num;
+      int bytesRead;
+      while (count > 0 && (bytesRead = this.ReadDecompressed(array, 0, global::System.Math.Min(1024, count))) > 0) {
+        count -= bytesRead;
       }
       return count <= 0;
     }
@@ -166,16 +166,16 @@ internal sealed class DeflateHelper {
     }
 
     private static int DecodeSymbol(DeflateHelper.BitReader reader, HuffmanTable table) {
-      while (table != null && !table.oxp) {
-        table = ((reader.ReadBits(1) > 0) ? table.oxs : table.oxr);
+      while (table != null && !table.IsLeaf) {
+        table = ((reader.ReadBits(1) > 0) ? table.One : table.Zero);
       }
-      return table.oxq;
+      return table.Symbol;
     }
 
     private static int ReadLength(DeflateHelper.BitReader reader, int symbol) {
       int result;
       int extraBits;
-      DeflateTables.owv(symbol, out result, out extraBits);
+      DeflateTables.GetLengthBase(symbol, out result, out extraBits);
       if (extraBits > 0) {
         return result + reader.ReadBits(extraBits);
       }
@@ -184,8 +184,8 @@ internal sealed class DeflateHelper {
 
     private static int ReadDistance(DeflateHelper.BitReader reader, HuffmanTable table) {
       int symbol = DecodeSymbol(reader, table);
-      int result = DeflateTables.owm[symbol];
-      int extraBits = DeflateTables.own[symbol];
+      int result = DeflateTables.DistanceBase[symbol];
+      int extraBits = DeflateTables.DistanceExtraBits[symbol];
       if (extraBits <= 0) {
         return result;
       }
@@ -197,23 +197,23 @@ internal sealed class DeflateHelper {
       int literalCount = reader.ReadBits(5) + 257;
       int distanceCount = reader.ReadBits(5) + 1;
       int codeLengthCount = reader.ReadBits(4) + 4;
-      int[] order = DeflateTables.owj;
+      int[] order = DeflateTables.CodeLengthOrder;
       int[] codeLengthLengths = new int[19];
       for (int i = 0; i < codeLengthCount; i++) {
         codeLengthLengths[order[i]] = reader.ReadBits(3);
       }
-      HuffmanTable codeLengthTable = DeflateTables.owt(DeflateTables.owq(codeLengthLengths));
+      HuffmanTable codeLengthTable = DeflateTables.BuildTable(DeflateTables.CreateCodes(codeLengthLengths));
       int[] lengths = ReadCodeLengths(reader, codeLengthTable, literalCount + distanceCount);
       literalCodes = new HuffmanCode[literalCount];
       for (int j = 0; j < literalCount; j++) {
         literalCodes[j].Length = lengths[j];
       }
-      DeflateTables.owr(literalCodes);
+      DeflateTables.AssignCodes(literalCodes);
       distanceCodes = new HuffmanCode[distanceCount];
       for (int k = 0; k < distanceCount; k++) {
         distanceCodes[k].Length = lengths[k + literalCount];
       }
-      DeflateTables.owr(distanceCodes);
+      DeflateTables.AssignCodes(distanceCodes);
     }
 
     private static int[] ReadCodeLengths(DeflateHelper.BitReader reader, HuffmanTable table, int count) {
@@ -253,7 +253,7 @@ internal sealed class DeflateHelper {
         this.bitBuffer |= checked((uint)this.stream.ReadByte()) << this.bitCount;
         this.bitCount += 8;
       }
-      int num = (int)(this.bitBuffer >> this.bitPosition & (uint)((1 << count) - 1));
+      int bits = (int)(this.bitBuffer >> this.bitPosition & (uint)((1 << count) - 1));
       this.bitPosition += count;
       if (this.bitCount == this.bitPosition) {
         this.bitCount = (this.bitPosition = 0);
@@ -263,7 +263,7 @@ internal sealed class DeflateHelper {
         this.bitCount -= this.bitPosition;
         this.bitPosition = 0;
       }
-      return num;
+      return bits;
     }
 
     internal void AlignToByte() {
@@ -275,8 +275,8 @@ internal sealed class DeflateHelper {
     }
 
     internal void ReadRaw(byte[] buffer, int offset, int count) {
-      int num = this.stream.Read(buffer, offset, count);
-      this.totalBitsRead += (long)(num << 3);
+      int bytesRead = this.stream.Read(buffer, offset, count);
+      this.totalBitsRead += (long)(bytesRead << 3);
     }
 
     private uint bitBuffer;

@@ -35,23 +35,23 @@ internal sealed class XorCryptoAlgorithm : SymmetricAlgorithm, ICryptoTransform,
   }
 
   public override void GenerateIV() {
-    byte[] numArray = new byte[0x10];
-    this.random.GetBytes(numArray);
-    this.IV = numArray;
+    byte[] randomIv = new byte[0x10];
+    this.random.GetBytes(randomIv);
+    this.IV = randomIv;
   }
 
   public override void GenerateKey() {
-    byte[] numArray = new byte[0x10];
-    this.random.GetBytes(numArray);
-    this.Key = numArray;
+    byte[] randomKey = new byte[0x10];
+    this.random.GetBytes(randomKey);
+    this.Key = randomKey;
   }
 
   public int TransformBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset) {
     int length = this.Key.Length;
-    int num2 = this.IV.Length;
+    int ivLength = this.IV.Length;
     for (int i = 0; i < inputCount; i++) {
-      int num4 = this.IV[i % num2];
-      outputBuffer[i + outputOffset] = (byte)(inputBuffer[i + inputOffset] ^ this.Key[num4 % length]);
+      int ivByte = this.IV[i % ivLength];
+      outputBuffer[i + outputOffset] = (byte)(inputBuffer[i + inputOffset] ^ this.Key[ivByte % length]);
     }
     return inputCount;
   }
