@@ -1,4 +1,4 @@
-// Stand-ins for the hidden tables that DeflateHelper names (DESIGN §9): their contents are not
+// Stand-ins for the hidden tables that DeflateHelper names: their contents are not
 // part of this source, no working decoder is written, and every member the decompressor uses
 // throws NotSupportedException.
 internal sealed class HuffmanTable

@@ -1,4 +1,4 @@
-// Stand-in for the code's hidden string table (DESIGN §9): the real table is not part of this
+// Stand-in for the code's hidden string table: the real table is not part of this
 // source, and nothing here decodes it. GetString returns only a marker naming the entry.
 internal static class StringTable
 {
