@@ -32,7 +32,7 @@ namespace Oblatix.ManicTime.Server.Users
                 null,
                 null,
                 hashedLockCode,
-                1,
+                (int)ServerUserStatus.Locked,
                 null);
 
             var below = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);

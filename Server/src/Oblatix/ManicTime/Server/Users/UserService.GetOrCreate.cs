@@ -45,7 +45,7 @@ public partial class UserService : IUserService
                             null,
                             null,
                             null,
-                            0,
+                            (int)ServerUserStatus.Active,
                             null);
                         // When the licensed seat count is already reached, the new user is still
                         // saved but archived, so it exists without taking a seat.
