@@ -50,14 +50,12 @@ public class LeaveService
 
     public async Task<Leave?> GetAsync(int id, CancellationToken cancellationToken)
     {
-        Leave? leave = await _leaveDatabase.GetAsync(id, cancellationToken).ConfigureAwait(false);
-        return leave;
+        return await _leaveDatabase.GetAsync(id, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<Leave[]> GetAllAsync(CancellationToken cancellationToken)
     {
-        Leave[] result = await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-        return result;
+        return await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<Leave[]> GetAsync(LeaveQuery query, CancellationToken cancellationToken)

@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.Security
     public Task StopAsync(CancellationToken cancellationToken)
     {
       // Nothing to undo when stopping.
-      return Task.FromResult(true);
+      return Task.CompletedTask;
     }
   }
 }

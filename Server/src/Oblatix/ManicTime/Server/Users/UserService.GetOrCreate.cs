@@ -76,8 +76,7 @@ public partial class UserService : IUserService
     {
         using (Profiler.Task("UserService.GetAsync"))
         {
-            var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-            return user;
+            return (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
         }
     }
 

@@ -41,7 +41,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Analytics.TagPicker
 
             tags = sortAscending ? tags.OrderBy(a => a.Name).ToArray() : tags.OrderByDescending(a => a.Name).ToArray();
 
-            return new TagPickerViewModel(tags.ToArray());
+            return new TagPickerViewModel(tags);
         }
 
         private string GetTagAtLevel(string tagCombination, int level)

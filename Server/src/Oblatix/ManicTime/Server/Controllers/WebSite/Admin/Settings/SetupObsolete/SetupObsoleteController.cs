@@ -44,8 +44,7 @@ public class SetupObsoleteController : Controller
 		if (file is null)
 			return null;
 		DeploymentFileSanitizer.Normalize(file, true);
-		var manicTimeSettings = JsonDeploymentFile.CreateManicTimeSettingsFromJson(file);
-		return manicTimeSettings;
+		return JsonDeploymentFile.CreateManicTimeSettingsFromJson(file);
 	}
 
 	[Authorize]
